@@ -1,0 +1,9 @@
+namespace PellaDex.Setup.Infrastructure;
+
+public interface IHttpProbe
+{
+    Task<bool> IsHealthyAsync(
+        string url,
+        CancellationToken ct
+    );
+}

@@ -1,0 +1,9 @@
+namespace PellaDex.Setup.Models;
+
+public enum CheckSeverity
+{
+    Ok,
+    Info,
+    Warning,
+    Blocker
+}

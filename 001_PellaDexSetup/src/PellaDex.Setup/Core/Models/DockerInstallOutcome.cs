@@ -1,0 +1,7 @@
+namespace PellaDex.Setup.Models;
+
+public enum DockerInstallOutcome
+{
+    Installed,
+    RebootRequired
+}

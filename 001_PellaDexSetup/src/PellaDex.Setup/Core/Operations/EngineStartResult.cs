@@ -1,0 +1,8 @@
+namespace PellaDex.Setup.Operations;
+
+public enum EngineStartResult
+{
+    Started,
+    PermissionDenied,
+    TimedOut
+}
