@@ -46,6 +46,10 @@ public sealed class PrerequisiteChecker
             results.Add(new CheckResult("ram", CheckSeverity.Warning,
                 $"This computer has {_sys.TotalRamGb:N1} GB of memory. Docker gets about half of it; PellaDex recommends at least 4 GB for itself.", true));
 
+        if (_sys.VirtualizationEnabled == false)
+            results.Add(new CheckResult("virtualization", CheckSeverity.Warning,
+                "Virtualization is turned off. Docker Desktop needs it: turn on virtualization (Intel VT-x or AMD-V) in your computer's firmware (BIOS/UEFI) settings, then run setup again.", true));
+
         var vpns = _sys.ActiveVpnAdapters();
         if (vpns.Count > 0)
             results.Add(new CheckResult("vpn", CheckSeverity.Warning,

@@ -78,7 +78,7 @@ public static class SilentRunner
 
             var cfg = config!;
 
-            var kind = options.Clean ? InstallKind.Clean : InstallKind.Normal;
+            var kind = options.Clean ? InstallKind.Clean : InstallKind.Fresh;
 
             var result = await workflow.InstallAsync(
                     new SetupRequest
@@ -90,7 +90,8 @@ public static class SilentRunner
                         HasExternalConfig = options.ConfigFile is not null,
                     },
                     new Progress<SetupProgress>(p => log.Info($"[{SetupProgress.Title(p.Step)}] {p.State}: {p.Message}")),
-                    resume: options.Resume,
+                    confirmReplace: null,
+                    isResume: options.Resume,
                     ct: ct)
                 .ConfigureAwait(false);
             log.Info($"Setup finished. PellaDex is ready at {result.OpenUrl}");

@@ -1,25 +1,5 @@
 namespace PellaDex.Setup.Models;
 
-/// <summary>Ordered steps of the PellaDex setup, with their button titles.</summary>
-public enum SetupStep
-{
-  CheckComputer,
-  Docker,
-  DownloadPellaDex,
-  StartPellaDex,
-  CopyRepositories,
-  SshKey
-}
-
-/// <summary>Lifecycle of a single step in the checklist.</summary>
-public enum StepState
-{
-  Pending,
-  InProgress,
-  Success,
-  Error
-}
-
 /// <summary>
 /// A progress event emitted by the setup engine while it runs.
 /// <see cref="Fraction"/> is optional.

@@ -60,14 +60,6 @@ public sealed record UninstallSelection(bool RemovePellaDex,
                                 bool RemoveData,
                                 bool RemoveDockerDesktop);
 
-/// <summary>Ordered steps of an uninstall, with their display titles.</summary>
-public enum UninstallStep
-{
-  PellaDexContainers,
-  PellaDexData,
-  DockerDesktop
-}
-
 /// <summary>A progress event emitted by the uninstaller while it runs.</summary>
 public sealed record UninstallProgress(UninstallStep Step, StepState State, string Message)
 {

@@ -11,13 +11,13 @@ public interface ISetupWorkflow
     bool IsDockerInstalled();
 
     Task<ExistingInstall?> DetectExistingAsync(
-        CancellationToken ct
+        CancellationToken ct = default
     );
 
     Task<SetupResult> InstallAsync(
         SetupRequest request,
         IProgress<SetupProgress> progress,
-        Func<string, Task<bool>> confirmReplace,
+        Func<string, Task<bool>>? confirmReplace,
         bool isResume,
         CancellationToken ct
     );
@@ -59,7 +59,7 @@ public interface ISetupWorkflow
 
     /// <summary>What an uninstall would remove right now.</summary>
     Task<UninstallAvailability> GetUninstallAvailabilityAsync(
-        CancellationToken ct
+        CancellationToken ct = default
     );
 
     /// <summary>
@@ -68,8 +68,8 @@ public interface ISetupWorkflow
     /// </summary>
     Task UninstallAsync(
         UninstallSelection selection,
-        IProgress<UninstallProgress> progress,
-        CancellationToken ct
+        IProgress<UninstallProgress>? progress = null,
+        CancellationToken ct = default
     );
 
     SetupConfig? LoadConfig();

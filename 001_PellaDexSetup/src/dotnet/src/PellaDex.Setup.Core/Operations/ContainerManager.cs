@@ -58,10 +58,10 @@ public sealed class ContainerManager
             ? await _docker.ContainerHostPortAsync("pelladex", ct).ConfigureAwait(false)
             : null;
         return new ExistingInstall(
-            ContainerPresent: state.Length > 0,
-            VolumePresent: volume,
-            ImagePresent: images.Count > 0,
-            Port: port);
+            Container: state.Length > 0,
+            Volume: volume,
+            Image: images.Count > 0,
+            RunningPort: port);
     }
 
     /// <summary>
@@ -143,7 +143,7 @@ public sealed class ContainerManager
             File.WriteAllLines(envFile, ContainerSettings.EnvLines(c), new System.Text.UTF8Encoding(false));
             args.AddRange(new[] { "--env-file", envFile, imageRef });
 
-            var start = await _docker.RunAsync(args, ct: ct).ConfigureAwait(false);
+            var start = await _docker.RunAsync(args, null, ct).ConfigureAwait(false);
             if (!start.Success)
             {
                 throw new SetupException("Could not start the PellaDex container:" + Environment.NewLine + start.Output);
