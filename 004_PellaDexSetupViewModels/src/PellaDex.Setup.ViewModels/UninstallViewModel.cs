@@ -149,7 +149,7 @@ public sealed class UninstallViewModel : ObservableObject
 
     public void TrySkipOptionalCleanupOnClose()
     {
-        if (IsMsiInteractive && !IsBusy && Result == UninstallDialogResult.NotAnswered)
+        if (IsMsiInteractive && !IsBusy && Result == UninstallDialogResult.None)
             Result = UninstallDialogResult.SkippedOptionalCleanup;
     }
 
@@ -164,7 +164,7 @@ public sealed class UninstallViewModel : ObservableObject
         }
         catch (SetupException ex)
         {
-            Availability = new UninstallAvailability(false, false, 0, ex.Message, AllowInspectionRetry: false);
+            Availability = new UninstallAvailability(false, false, 0, ex.Message, CanRemoveContainers: false);
         }
 
         _loaded = true;
@@ -182,9 +182,9 @@ public sealed class UninstallViewModel : ObservableObject
     private void RebuildSteps()
     {
         Steps.Clear();
-        if (RemovePellaDex) Steps.Add(new UninstallStepItem(UninstallStep.RemovePellaDex));
-        if (RemoveData) Steps.Add(new UninstallStepItem(UninstallStep.RemoveData));
-        if (RemoveDockerDesktop) Steps.Add(new UninstallStepItem(UninstallStep.UninstallDockerDesktop));
+        if (RemovePellaDex) Steps.Add(new UninstallStepItem(UninstallStep.PellaDexContainers));
+        if (RemoveData) Steps.Add(new UninstallStepItem(UninstallStep.PellaDexData));
+        if (RemoveDockerDesktop) Steps.Add(new UninstallStepItem(UninstallStep.DockerDesktop));
     }
 
     private async Task RemoveAsync()

@@ -200,12 +200,12 @@ public sealed class WizardViewModel : ObservableObject, IDisposable
                     Timezone = _workflow.DetectTimezone(),
                 };
                 State.PreviousPort = State.Existing.RunningPort ?? 0;
-                State.Kind = InstallKind.CleanReinstall;
+                State.Kind = InstallKind.Clean;
                 _existing.IsClean = true;
                 break;
             case WizardMode.Resume:
                 State.Config = _workflow.LoadConfig();
-                State.Kind = InstallKind.Resume;
+                State.Kind = InstallKind.Fresh;
                 break;
             default:
                 if (State.Existing.Any)
@@ -227,7 +227,7 @@ public sealed class WizardViewModel : ObservableObject, IDisposable
                     {
                         State.PreviousPort = State.Config.Port;
                     }
-                    State.Kind = InstallKind.Resume;
+                    State.Kind = InstallKind.KeepData;
                 }
                 else
                 {
@@ -235,7 +235,7 @@ public sealed class WizardViewModel : ObservableObject, IDisposable
                     {
                         Timezone = _workflow.DetectTimezone()
                     };
-                    State.Kind = InstallKind.Install;
+                    State.Kind = InstallKind.Fresh;
                     State.PreviousPort = 0;
                 }
 

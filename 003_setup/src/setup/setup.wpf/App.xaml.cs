@@ -62,7 +62,7 @@ namespace PellaDex.Setup.App
                 (sys, installer, log) => !sys.IsElevated
                     ? new ElevatedHelperClient(new UacProcessLauncher(helper), log)
                     : new InProcessElevatedInstaller(installer),
-                selfPath: self, version: version,
+                selfExePath: self, version: version,
                 log: out _log, telemetry: out _telemetry);
             _ui = new WpfUiServices();
 
@@ -76,7 +76,7 @@ namespace PellaDex.Setup.App
                 var exitCode = silentRun == null
                     ? 2
                     : await SilentRunner.RunAsync(
-                        _service, _telemetry, _log, silentRun);
+                        _service, _telemetry, _log, silentRun, CancellationToken.None);
                 Shutdown(exitCode);
                 return;
             }
@@ -90,7 +90,7 @@ namespace PellaDex.Setup.App
                 try
                 {
                     await _service.UninstallAsync(new UninstallSelection(
-                        IntegrationConfig: true, Data: args.Contains("--remove-data")));
+                        RemovePellaDex: true, RemoveData: args.Contains("--remove-data"), RemoveDockerDesktop: false));
                 }
                 catch (SetupException se)
                 {
@@ -102,7 +102,7 @@ namespace PellaDex.Setup.App
             }
             else if (args.Contains("--resume"))
             {
-                await ShowWizardAsync(WizardMode.Upgrade);
+                await ShowWizardAsync(WizardMode.Resume);
             }
             else if (_service.HasSavedConfig && !args.Contains("--wizard"))
             {
@@ -165,7 +165,7 @@ namespace PellaDex.Setup.App
         /// <summary>Programs and Features uninstall: blocks until the window closes.</summary>
         private async Task ShowMsiUninstallAsync()
         {
-            var vm = new UninstallViewModel(_service!, _ui!, UninstallDialogMode.MsiProgramsAndFeatures);
+            var vm = new UninstallViewModel(_service!, _ui!, UninstallDialogMode.MsiInteractive);
             var window = new UninstallWindow(vm);
             vm.CloseRequested += (_, _) => window.Close();
             var init = vm.InitializeAsync();

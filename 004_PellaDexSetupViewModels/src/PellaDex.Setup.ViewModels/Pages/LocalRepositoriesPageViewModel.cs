@@ -130,7 +130,7 @@ public sealed class LocalRepositoriesPageViewModel : PageViewModel, IDisposable
 
         Status = "Looking for Git repositories";
         var found = await Task.Run(() =>
-            Operations.GitRepoFinder.Find(chosen, maxDepth: 2, maxResults: 300));
+            Operations.GitRepoFinder.Find(chosen, depth: 2, max: 300));
 
         if (found.Count == 0)
         {

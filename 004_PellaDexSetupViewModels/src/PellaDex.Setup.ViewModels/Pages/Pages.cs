@@ -6,12 +6,6 @@ using PellaDex.Setup.Operations;
 
 namespace PellaDex.Setup.ViewModels.Pages;
 
-public enum SetupType
-{
-    QuickStart,
-    Custom
-}
-
 /// <summary>Which job the wizard is doing. Decides the page sequence and workflow action.</summary>
 public enum WizardMode
 {
@@ -24,10 +18,10 @@ public enum WizardMode
 /// <summary>State shared by the wizard pages. Pages read and write it; the wizard assembles the sequence.</summary>
 public sealed class WizardState
 {
-    public SetupType Type { get; set; } = SetupType.QuickStart;
+    public SetupType Type { get; set; } = SetupType.Express;
     public SetupConfig Config { get; set; } = new();
     public ExistingInstall Existing { get; set; } = ExistingInstall.None;
-    public InstallKind Kind { get; set; } = InstallKind.Install;
+    public InstallKind Kind { get; set; } = InstallKind.Fresh;
     public WizardMode Mode { get; set; } = WizardMode.Install;
 
     /// <summary>
@@ -80,5 +74,5 @@ public sealed class CheckItem
     public string Message => Result.Message;
     public bool IsBlocker => Result.Severity == CheckSeverity.Blocker;
     public bool IsWarning => Result.Severity == CheckSeverity.Warning;
-    public bool IsOk => Result.Severity is CheckSeverity.Ok or CheckSeverity.Information;
+    public bool IsOk => Result.Severity is CheckSeverity.Ok or CheckSeverity.Info;
 }

@@ -117,7 +117,7 @@ public sealed class ProgressPageViewModel : PageViewModel, System.IDisposable
         foreach (var step in System.Enum.GetValues<SetupStep>())
         {
             if (step == SetupStep.CopyRepositories && config.LocalReposToCopy.Count == 0) continue;
-            if (step == SetupStep.TestSsh && !config.SetupSshKey) continue;
+            if (step == SetupStep.SshKey && !config.SetupSshKey) continue;
             yield return step;
         }
     }
@@ -162,7 +162,7 @@ public sealed class ProgressPageViewModel : PageViewModel, System.IDisposable
                 SetupType = _state.Type == SetupType.Custom ? "custom" : "express"
             };
 
-            var result = await _workflow.InstallAsync(request, progress, ConfirmReplaceAsync, _state.Mode == WizardMode.Resume, _cts.Token)
+            var result = await _workflow.InstallAsync(request, progress, name => ConfirmReplaceAsync(_ui, name), _state.Mode == WizardMode.Resume, _cts.Token)
                 .ConfigureAwait(true);
 
             IsRunning = false;
@@ -187,8 +187,8 @@ public sealed class ProgressPageViewModel : PageViewModel, System.IDisposable
         }
     }
 
-    private System.Threading.Tasks.Task<bool> ConfirmReplaceAsync(string name) =>
-        _ui.ConfirmAsync("Repository already in PellaDex", "'" + name + "' is already in PellaDex. Replace it with a fresh copy?",
+    internal static System.Threading.Tasks.Task<bool> ConfirmReplaceAsync(IUiServices ui, string name) =>
+        ui.ConfirmAsync("Repository already in PellaDex", "'" + name + "' is already in PellaDex. Replace it with a fresh copy?",
             "Replace", "Keep the existing copy");
 
     private string CancelMessage()
@@ -224,7 +224,7 @@ public sealed class ProgressPageViewModel : PageViewModel, System.IDisposable
         item.Fraction = p.Fraction;
 
         // Cancel stays off while Docker is being installed.
-        if (p.Step == SetupStep.InstallDocker) _dockerStepBusy = p.State == StepState.Running;
+        if (p.Step == SetupStep.Docker) _dockerStepBusy = p.State == StepState.Running;
 
         Status = p.Message;
         _lastOutput = p.Message;

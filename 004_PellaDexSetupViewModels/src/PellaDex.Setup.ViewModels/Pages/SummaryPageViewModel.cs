@@ -15,7 +15,7 @@ public sealed class SummaryPageViewModel : PageViewModel
     public override string Title => "Ready to install";
     public override string Subtitle => "Check your choices. Nothing is installed until you select Install.";
 
-    public override string NextText => _state.Kind == InstallKind.Replace ? "Delete everything and install" : "Install";
+    public override string NextText => _state.Kind == InstallKind.Clean ? "Delete everything and install" : "Install";
 
     public bool HasProblems => Problems.Count > 0;
 
@@ -45,7 +45,7 @@ public sealed class SummaryPageViewModel : PageViewModel
             Lines.Add($"Large codebase tuning: yes ({config.MemoryPercent}% of memory)");
         Lines.Add("Version: " + config.ImageTag);
 
-        if (_state.Kind == InstallKind.Replace)
+        if (_state.Kind == InstallKind.Clean)
             Lines.Add("Existing PellaDex, its image and ALL its data will be deleted first.");
 
         foreach (var problem in ConfigValidator.Validate(config))

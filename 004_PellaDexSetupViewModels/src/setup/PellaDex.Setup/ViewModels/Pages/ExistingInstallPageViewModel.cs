@@ -36,5 +36,5 @@ public sealed class ExistingInstallPageViewModel : PageViewModel
 
     public override bool CanGoNext => !_clean || string.Equals(_confirm, "DELETE", StringComparison.Ordinal);
 
-    public override void OnLeave() => _state.Kind = _clean ? InstallKind.CleanInstall : InstallKind.Upgrade;
+    public override void OnLeave() => _state.Kind = _clean ? InstallKind.Clean : InstallKind.KeepData;
 }
