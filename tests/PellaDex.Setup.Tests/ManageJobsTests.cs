@@ -94,32 +94,19 @@ public sealed class ManageJobsTests : IDisposable
     [Fact]
     public async Task Ssh_key_is_created_and_tested_against_the_git_host()
     {
-        // The Git host is not reachable here: ssh-keyscan and ssh on PATH play github.com.
-        var bin = Directory.CreateDirectory(Path.Combine(_host.Root, "bin")).FullName;
-        await File.WriteAllTextAsync(Path.Combine(bin, "ssh-keyscan"), "#!/bin/sh\nfor h; do :; done\necho \"$h ssh-ed25519 AAAAC3NzaC1lZDI1NTE5AAAAIOMqqnkVzrm0SdG6UOoqKLsabgH5C9okWi0dh2l9GKJl\"\n");
-        await File.WriteAllTextAsync(Path.Combine(bin, "ssh"), "#!/bin/sh\ngrep -q github.com ~/.ssh/known_hosts && test -s ~/.ssh/id_ed25519 && echo \"Hi pelladex! You've successfully authenticated, but GitHub does not provide shell access.\"; exit 1\n");
-        foreach (var f in Directory.GetFiles(bin)) File.SetUnixFileMode(f, (UnixFileMode)0b111_101_101);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
-        {
-            var workflow = _host.Build();
-            var result = await workflow.InstallAsync(_host.Request(edit: c => { c.SetupSshKey = true; c.SshHost = "github.com"; }), null!, null, false, default);
+        _host.FakeGitHost();
+        var workflow = _host.Build();
+        var result = await workflow.InstallAsync(_host.Request(edit: c => { c.SetupSshKey = true; c.SshHost = "github.com"; }), null!, null, false, default);
 
-            Assert.StartsWith("ssh-ed25519 ", result.SshPublicKey);
-            var test = await workflow.TestSshAsync("github.com", default);
-            Assert.True(test.Success, test.Output);
-            Assert.Contains("successfully authenticated", test.Output);
+        Assert.StartsWith("ssh-ed25519 ", result.SshPublicKey);
+        var test = await workflow.TestSshAsync("github.com", default);
+        Assert.True(test.Success, test.Output);
+        Assert.Contains("successfully authenticated", test.Output);
 
-            await File.WriteAllTextAsync(Path.Combine(bin, "ssh"), "#!/bin/sh\necho 'git@github.com: Permission denied (publickey).'; exit 255\n");
-            var refused = await workflow.TestSshAsync("github.com", default);
-            Assert.False(refused.Success);
-            Assert.Contains("Add the public key", refused.Message);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-        }
+        _host.FakeGitHost("echo 'git@github.com: Permission denied (publickey).'; exit 255");
+        var refused = await workflow.TestSshAsync("github.com", default);
+        Assert.False(refused.Success);
+        Assert.Contains("Add the public key", refused.Message);
     }
 
     [Fact]

@@ -12,13 +12,7 @@ public sealed class WizardTests : IDisposable
 {
     private readonly TestHost _host = new();
     private readonly FakeUi _ui = new();
-    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("PATH", _path);
-        _host.Dispose();
-    }
+    public void Dispose() => _host.Dispose();
 
     private async Task<WizardViewModel> StartAsync(WizardMode mode = WizardMode.Install, ISetupWorkflow? workflow = null)
     {
@@ -99,7 +93,7 @@ public sealed class WizardTests : IDisposable
     [Fact]
     public Task Custom_settings_pages_write_the_config_and_block_bad_fields() => UiThread.Run(async () =>
     {
-        FakeGitHub();
+        _host.FakeGitHost();
         using var busy = Listen(0);
         using var w = await StartAsync();
         (await w.Next<SetupTypePageViewModel>()).IsCustom = true;
@@ -137,16 +131,6 @@ public sealed class WizardTests : IDisposable
         Assert.Equal((_host.Port, "Europe/Berlin", true, true, "github.com", 4),
             (saved.Port, saved.Timezone, saved.AutoStart, saved.SetupSshKey, saved.SshHost, saved.ServerThreads));
     });
-
-    // ssh-keyscan and ssh on PATH play github.com, which is not reachable here.
-    private void FakeGitHub()
-    {
-        var bin = Directory.CreateDirectory(Path.Combine(_host.Root, "bin")).FullName;
-        File.WriteAllText(Path.Combine(bin, "ssh-keyscan"), "#!/bin/sh\necho \"github.com ssh-ed25519 AAAAC3NzaC1lZDI1NTE5AAAAIOMqqnkVzrm0SdG6UOoqKLsabgH5C9okWi0dh2l9GKJl\"\n");
-        File.WriteAllText(Path.Combine(bin, "ssh"), "#!/bin/sh\ntest -s ~/.ssh/id_ed25519 && echo \"Hi pelladex! You've successfully authenticated, but GitHub does not provide shell access.\"; exit 1\n");
-        foreach (var f in Directory.GetFiles(bin)) File.SetUnixFileMode(f, (UnixFileMode)0b111_101_101);
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + _path);
-    }
 
     [Fact]
     public Task Existing_install_is_kept_with_its_data() => UiThread.Run(async () =>
