@@ -9,8 +9,9 @@ namespace PellaDex.Setup.Infrastructure;
 [SupportedOSPlatform("windows")]
 public static class DataDirectoryGuard
 {
+    // Only the bits that let a user write; Write, Modify and FullControl all include WriteData, and a
+    // read-only rule (whose bits Modify also contains) must not count.
     private const FileSystemRights WriteRights = FileSystemRights.WriteData | FileSystemRights.AppendData
-        | FileSystemRights.Write | FileSystemRights.Modify | FileSystemRights.FullControl
         | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
 
     private static readonly SecurityIdentifier[] OtherUsers =

@@ -11,4 +11,3 @@ public sealed class TelemetryRunContext
     public bool IsSilent { get; init; }
     public bool HasExternalConfig { get; init; }
 }
-
