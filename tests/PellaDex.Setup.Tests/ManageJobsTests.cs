@@ -53,6 +53,21 @@ public sealed class ManageJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task Uninstall_fails_while_docker_is_not_running_and_passes_where_docker_is_missing()
+    {
+        var workflow = await InstalledAsync();
+        _host.DockerCli("desktop", "quit");
+        var steps = new List<UninstallProgress>();
+
+        await Assert.ThrowsAsync<SetupException>(() => workflow.UninstallAsync(new UninstallSelection(true, true, false), new InlineProgress<UninstallProgress>(steps.Add)));
+
+        Assert.Equal((UninstallStep.PellaDexContainers, StepState.Failed), (steps.Last().Step, steps.Last().State));
+        Assert.True(File.Exists(_host.Config.FilePath));
+        _host.Sys.Env["PATH"] = _host.Root;
+        await workflow.UninstallAsync(new UninstallSelection(true, false, false));
+    }
+
+    [Fact]
     public async Task Uninstall_of_docker_desktop_quits_it_and_runs_the_elevated_uninstaller()
     {
         var helper = new ScriptedHelper(0, ElevatedProtocol.EncodeUninstallResult());

@@ -91,25 +91,28 @@ public sealed class RulesTests : IDisposable
     }
 
     [Fact]
-    public async Task Install_sends_its_events_unless_telemetry_is_off()
+    public async Task Events_leave_at_the_flush_unless_the_run_turned_telemetry_off()
     {
         var workflow = _host.Build();
+        var off = Path.Combine(_host.Root, "off.json");
+        File.WriteAllText(off, $"{{ \"Port\": {_host.Port}, \"EnableTelemetry\": false }}");
+
+        var options = SilentRunner.Parse(new[] { "--silent", "--config", off })!;
+        Assert.Equal(SilentRunner.Ok, await SilentRunner.RunAsync(workflow, _host.TelemetryClient, NullLog.Instance, options, default));
+        var bodies = _host.Telemetry.Bodies;
+        Assert.Empty(bodies);
+        Assert.Equal("turned off in settings", _host.TelemetryClient.GetStatus().DisabledReason);
+
+        _host.Config.Save(new SetupConfig { Port = _host.Port });
         await workflow.InstallAsync(_host.Request(), null!, null, false, default);
+        Assert.Empty(bodies);
         await _host.TelemetryClient.FlushAsync(TimeSpan.FromSeconds(5));
 
-        var bodies = _host.Telemetry.Bodies;
         Assert.Contains(bodies, b => b.Contains("\"installer/install-started\""));
         var succeeded = Assert.Single(bodies, b => b.Contains("\"installer/install-succeeded\""));
         Assert.DoesNotContain(_host.Sys.MachineGuid, succeeded);
         Assert.Contains("\"runMode\":\"wizard\"", succeeded);
         Assert.Equal(bodies.Count, _host.TelemetryClient.GetStatus().SentCount);
-
-        _host.Config.Save(new SetupConfig { Port = _host.Port, EnableTelemetry = false });
-        var count = bodies.Count;
-        await workflow.StopPellaDexAsync(default);
-        await _host.TelemetryClient.FlushAsync(TimeSpan.FromSeconds(5));
-        Assert.Equal(count, bodies.Count);
-        Assert.Equal("turned off in settings", _host.TelemetryClient.GetStatus().DisabledReason);
     }
 
     [Fact]

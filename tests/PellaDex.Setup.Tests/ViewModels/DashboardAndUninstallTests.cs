@@ -131,6 +131,7 @@ public sealed class DashboardAndUninstallTests : IDisposable
         Assert.StartsWith("Docker is not running, so only PellaDex's settings and logs", vm.Availability.Message);
         Assert.False(vm.RemovePellaDex || vm.CanRemoveContainers || vm.CancelCommand.CanExecute(null) || vm.RemoveCommand.CanExecute(null));
 
+        Assert.True(vm.CanSelectComponents); // enables the data box
         vm.RemoveData = true;
         await Drive.Run(vm.RemoveCommand, "Remove");
         Assert.Equal(new[] { (UninstallStep.PellaDexData, StepState.Done) }, vm.Steps.Select(s => (s.Step, s.State)));

@@ -22,10 +22,10 @@ public sealed class WizardTests : IDisposable
         return w;
     }
 
-    private async Task<ISetupWorkflow> InstalledAsync()
+    private async Task<ISetupWorkflow> InstalledAsync(Action<SetupConfig>? edit = null)
     {
         var workflow = _host.Build();
-        await workflow.InstallAsync(_host.Request(), null!, null, false, default);
+        await workflow.InstallAsync(_host.Request(edit: edit), null!, null, false, default);
         _host.DockerCli("exec", "pelladex", "touch", "/pelladex/old-data");
         return workflow;
     }
@@ -196,7 +196,9 @@ public sealed class WizardTests : IDisposable
     [Fact]
     public Task Reconfigure_shows_only_the_settings_pages() => UiThread.Run(async () =>
     {
-        using var w = await StartAsync(WizardMode.Reconfigure, await InstalledAsync());
+        var repo = Path.Combine(_host.Root, "src", "alpha");
+        await new ProcessRunner().RunAsync("git", new[] { "init", "-q", repo });
+        using var w = await StartAsync(WizardMode.Reconfigure, await InstalledAsync(c => c.LocalReposToCopy = new() { repo }));
         Assert.IsType<WelcomePageViewModel>(w.Current);
         var general = await w.Next<GeneralSettingsPageViewModel>();
         Assert.Equal(_host.Port.ToString(), general.Port);
@@ -211,6 +213,7 @@ public sealed class WizardTests : IDisposable
 
         Assert.True(_host.Config.LoadOrDefault().AutoStart);
         Assert.Equal("kept", OldData());
+        Assert.Empty(_ui.Asked); // the saved repository is not copied again
     });
 
     [Fact]

@@ -21,12 +21,14 @@ public static class DataDirectoryGuard
         new(WellKnownSidType.WorldSid, null),
     };
 
-    /// <summary>Throws when <paramref name="dir"/> exists and users other than administrators may write into it.</summary>
+    /// <summary>Throws when <paramref name="dir"/> exists and users other than administrators may write into it.
+    /// Only rules set on the folder itself count: every folder under %ProgramData% inherits a Users rule that
+    /// lets users create files and folders, so the inherited rules of a stock folder would always refuse.</summary>
     public static void ThrowIfUntrusted(string dir)
     {
         var folder = new DirectoryInfo(dir);
         if (!folder.Exists) return;
-        var rules = folder.GetAccessControl().GetAccessRules(true, true, typeof(SecurityIdentifier));
+        var rules = folder.GetAccessControl().GetAccessRules(true, false, typeof(SecurityIdentifier));
         foreach (FileSystemAccessRule rule in rules)
         {
             if (rule.AccessControlType == AccessControlType.Allow

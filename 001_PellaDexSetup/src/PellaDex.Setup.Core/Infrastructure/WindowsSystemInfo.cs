@@ -1,5 +1,6 @@
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
+using System.Runtime.Intrinsics.X86;
 using System.Runtime.Versioning;
 using System.Security.Principal;
 using Microsoft.Win32;
@@ -44,6 +45,9 @@ public sealed class WindowsSystemInfo : ISystemInfo
     {
         get
         {
+            // Windows hides the firmware switch once a hypervisor runs (Hyper-V, WSL 2, virtualization-based
+            // security), so a present hypervisor (CPUID leaf 1, ECX bit 31) counts as virtualization turned on.
+            if (X86Base.IsSupported && (X86Base.CpuId(1, 0).Ecx & (1 << 31)) != 0) return true;
             try { return IsProcessorFeaturePresent(PF_VIRT_FIRMWARE_ENABLED); }
             catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { return null; }
         }

@@ -91,7 +91,10 @@ public sealed class SetupService : ISetupWorkflow
             _config.Save(config);
 
             IReadOnlyList<CopiedRepo> copied = [];
-            if (config.LocalReposToCopy.Count > 0)
+            // Repositories are copied once, at creation; a reconfigure leaves PellaDex's clones alone.
+            if (request.Kind == InstallKind.Reconfigure)
+                Report(tracked, SetupStep.CopyRepositories, StepState.Skipped, "Repositories are not copied again when reconfiguring.");
+            else if (config.LocalReposToCopy.Count > 0)
                 copied = await _repos.CopyAsync(config.LocalReposToCopy, confirmReplace, tracked, ct).ConfigureAwait(false);
             else
                 Report(tracked, SetupStep.CopyRepositories, StepState.Skipped, "No repositories were chosen.");
@@ -263,7 +266,12 @@ public sealed class SetupService : ISetupWorkflow
         _docker.Locate();
         if (selection.RemovePellaDex)
             await UninstallStepAsync(UninstallStep.PellaDexContainers, "Removing the PellaDex container and images", progress,
-                () => _containers.UninstallAsync(true, false, ct)).ConfigureAwait(false);
+                async () =>
+                {
+                    // A failed look throws: with Docker not running, "no container" must not read as "removed".
+                    if (_docker.IsInstalled) await _docker.ContainerNamesAsync(ct).ConfigureAwait(false);
+                    await _containers.UninstallAsync(true, false, ct).ConfigureAwait(false);
+                }).ConfigureAwait(false);
         if (selection.RemoveData)
             await UninstallStepAsync(UninstallStep.PellaDexData, "Removing PellaDex's data, settings and logs", progress, async () =>
             {

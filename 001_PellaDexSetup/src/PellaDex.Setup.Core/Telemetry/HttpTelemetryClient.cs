@@ -5,12 +5,12 @@ using PellaDex.Setup.Infrastructure;
 
 namespace PellaDex.Setup.Telemetry;
 
-/// <summary>What the telemetry client reads from the host; <see cref="IsEnabled"/> is asked at every event.</summary>
+/// <summary>What the telemetry client reads from the host; <see cref="IsEnabled"/> is asked at every flush.</summary>
 public sealed record HttpTelemetryDependencies(ISystemInfo Sys, IClock Clock, ILog Log, string Version, Func<bool> IsEnabled);
 
 /// <summary>
-/// Posts each event as one JSON document in the background. Nothing is sent while telemetry is off,
-/// and a failed post never reaches the user: it is counted, and logged once.
+/// Buffers each event and posts it as one JSON document at the next flush. Nothing is sent while telemetry is
+/// off at that moment, and a failed post never reaches the user: it is counted, and logged once.
 /// </summary>
 public sealed class HttpTelemetryClient : ITelemetryClient
 {
@@ -22,7 +22,7 @@ public sealed class HttpTelemetryClient : ITelemetryClient
     private readonly HttpTelemetryDependencies _deps;
     private readonly HttpClient _http;
     private readonly string _installId;
-    private readonly List<Task> _pending = new();
+    private readonly List<string> _buffered = new();
     private TelemetryRunContext _context = new();
     private int _sent;
     private int _unreachable;
@@ -41,22 +41,23 @@ public sealed class HttpTelemetryClient : ITelemetryClient
 
     public void Track(string eventName, IReadOnlyDictionary<string, object>? properties = null)
     {
-        if (!IsEnabled()) return;
         // Serialized now, so later changes to the caller's dictionary do not leak into this event.
         var json = JsonSerializer.Serialize(new TelemetryEvent(eventName, properties ?? NoProperties, _context,
             _deps.Version, _installId, DateTime.SpecifyKind(_deps.Clock.UtcNow, DateTimeKind.Utc)), Json);
-        var post = Task.Run(() => PostAsync(json));
-        lock (_pending)
-        {
-            _pending.RemoveAll(t => t.IsCompleted);
-            _pending.Add(post);
-        }
+        lock (_buffered) _buffered.Add(json);
     }
 
     public async Task FlushAsync(TimeSpan timeout)
     {
-        Task[] pending;
-        lock (_pending) pending = _pending.ToArray();
+        string[] events;
+        lock (_buffered)
+        {
+            events = _buffered.ToArray();
+            _buffered.Clear();
+        }
+        // The choice saved by now decides: an install that turns telemetry off sends none of its events.
+        if (events.Length == 0 || !IsEnabled()) return;
+        var pending = events.Select(json => Task.Run(() => PostAsync(json)));
         // WhenAny never throws, and the wait ends at the timeout even while posts still hang.
         await Task.WhenAny(Task.WhenAll(pending), Task.Delay(timeout)).ConfigureAwait(false);
     }
