@@ -35,8 +35,7 @@ public sealed class InstallJobsTests : IDisposable
     [Fact]
     public async Task Clean_reinstall_removes_the_old_container_and_volume_first()
     {
-        var workflow = _host.Build();
-        await workflow.InstallAsync(_host.Request(), null!, null, false, default);
+        var workflow = await _host.InstalledAsync();
         _host.DockerCli("exec", "pelladex", "touch", "/pelladex/old-data");
         var before = _host.DockerCli("ps", "-a");
 

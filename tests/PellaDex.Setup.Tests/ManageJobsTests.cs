@@ -10,19 +10,12 @@ public sealed class ManageJobsTests : IDisposable
 
     public void Dispose() => _host.Dispose();
 
-    private async Task<ISetupWorkflow> InstalledAsync(IElevatedInstaller? elevated = null)
-    {
-        var workflow = _host.Build(elevated);
-        await workflow.InstallAsync(_host.Request(), null!, null, false, default);
-        return workflow;
-    }
-
     private string Names() => _host.DockerCli("ps", "-a", "--format", "{{.Names}}");
 
     [Fact]
     public async Task Uninstall_of_pelladex_keeps_the_data()
     {
-        var workflow = await InstalledAsync();
+        var workflow = await _host.InstalledAsync();
         var envFile = Path.Combine(_host.Root, "other.env");
         File.WriteAllText(envFile, "");
         _host.DockerCli("run", "-d", "-p", "39999:3003", "--name", "other", "-v", "other:/pelladex", "--env-file", envFile, "pelladex/pelladex:latest");
@@ -44,7 +37,7 @@ public sealed class ManageJobsTests : IDisposable
     [Fact]
     public async Task Uninstall_of_the_data_removes_the_volume_and_the_settings()
     {
-        var workflow = await InstalledAsync();
+        var workflow = await _host.InstalledAsync();
 
         await workflow.UninstallAsync(new UninstallSelection(true, true, false));
 
@@ -55,7 +48,7 @@ public sealed class ManageJobsTests : IDisposable
     [Fact]
     public async Task Uninstall_fails_while_docker_is_not_running_and_passes_where_docker_is_missing()
     {
-        var workflow = await InstalledAsync();
+        var workflow = await _host.InstalledAsync();
         _host.DockerCli("desktop", "quit");
         var steps = new List<UninstallProgress>();
 
@@ -71,7 +64,7 @@ public sealed class ManageJobsTests : IDisposable
     public async Task Uninstall_of_docker_desktop_quits_it_and_runs_the_elevated_uninstaller()
     {
         var helper = new ScriptedHelper(0, ElevatedProtocol.EncodeUninstallResult());
-        var workflow = await InstalledAsync(new ElevatedHelperClient(helper));
+        var workflow = await _host.InstalledAsync(new ElevatedHelperClient(helper));
 
         await workflow.UninstallAsync(new UninstallSelection(false, false, true));
 
@@ -83,7 +76,7 @@ public sealed class ManageJobsTests : IDisposable
     public async Task Failed_elevated_uninstall_is_reported_with_the_helpers_message()
     {
         var helper = new ScriptedHelper(1, ElevatedProtocol.EncodeError("Could not find the Docker Desktop uninstaller."));
-        var workflow = await InstalledAsync(new ElevatedHelperClient(helper));
+        var workflow = await _host.InstalledAsync(new ElevatedHelperClient(helper));
         var steps = new List<UninstallProgress>();
 
         var ex = await Assert.ThrowsAsync<SetupException>(() => workflow.UninstallAsync(new UninstallSelection(false, false, true), new InlineProgress<UninstallProgress>(steps.Add)));
@@ -95,7 +88,7 @@ public sealed class ManageJobsTests : IDisposable
     [Fact]
     public async Task Diagnostics_are_written_with_their_sections()
     {
-        var workflow = await InstalledAsync();
+        var workflow = await _host.InstalledAsync();
 
         var file = await workflow.CollectDiagnosticsAsync("fatal: toomanyrequests", default);
 

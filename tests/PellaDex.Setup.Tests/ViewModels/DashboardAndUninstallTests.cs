@@ -13,18 +13,11 @@ public sealed class DashboardAndUninstallTests : IDisposable
 
     public void Dispose() => _host.Dispose();
 
-    private async Task<ISetupWorkflow> InstalledAsync(IElevatedInstaller? elevated = null)
-    {
-        var workflow = _host.Build(elevated);
-        await workflow.InstallAsync(_host.Request(), null!, null, false, default);
-        return workflow;
-    }
-
     [Fact]
     public Task Dashboard_commands_run_their_jobs() => UiThread.Run(async () =>
     {
         var shown = new List<string>();
-        var dash = new DashboardViewModel(await InstalledAsync(), _ui,
+        var dash = new DashboardViewModel(await _host.InstalledAsync(), _ui,
             mode => { shown.Add(mode.ToString()); return Task.CompletedTask; },
             () => shown.Add("AddRepositories"), () => shown.Add("Uninstall"));
         var busyBlocks = new List<bool>();
@@ -62,7 +55,7 @@ public sealed class DashboardAndUninstallTests : IDisposable
         foreach (var name in new[] { "alpha", "beta" })
             await new ProcessRunner().RunAsync("git", new[] { "init", "-q", Path.Combine(src, name) });
         _ui.Folder = src;
-        var add = new AddRepositoriesViewModel(await InstalledAsync(), _ui, new WizardState());
+        var add = new AddRepositoriesViewModel(await _host.InstalledAsync(), _ui, new WizardState());
         var completed = 0;
         add.CopyCompleted += (_, _) => completed++;
         Assert.False(add.CopyCommand.CanExecute(null));
@@ -88,7 +81,7 @@ public sealed class DashboardAndUninstallTests : IDisposable
         File.WriteAllText(installer, "");
         _host.Sys.ProgramFilesRoots = new[] { Path.Combine(_host.Root, "pf") };
         var helper = new ScriptedHelper(1, ElevatedProtocol.EncodeError("Could not find the Docker Desktop uninstaller."));
-        var vm = new UninstallViewModel(await InstalledAsync(new ElevatedHelperClient(helper)), _ui);
+        var vm = new UninstallViewModel(await _host.InstalledAsync(new ElevatedHelperClient(helper)), _ui);
         var closed = 0;
         vm.CloseRequested += (_, _) => closed++;
         Assert.False(vm.RemoveCommand.CanExecute(null));
@@ -121,7 +114,7 @@ public sealed class DashboardAndUninstallTests : IDisposable
     [Fact]
     public Task Msi_uninstall_dialog_never_aborts_the_msi_uninstall() => UiThread.Run(async () =>
     {
-        await InstalledAsync();
+        await _host.InstalledAsync();
         _host.DockerCli("desktop", "quit");
         UninstallViewModel Dialog() => new(_host.Build(), _ui, UninstallDialogMode.MsiInteractive);
         var vm = Dialog();

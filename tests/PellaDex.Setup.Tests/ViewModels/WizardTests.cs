@@ -24,8 +24,7 @@ public sealed class WizardTests : IDisposable
 
     private async Task<ISetupWorkflow> InstalledAsync(Action<SetupConfig>? edit = null)
     {
-        var workflow = _host.Build();
-        await workflow.InstallAsync(_host.Request(edit: edit), null!, null, false, default);
+        var workflow = await _host.InstalledAsync(edit: edit);
         _host.DockerCli("exec", "pelladex", "touch", "/pelladex/old-data");
         return workflow;
     }
