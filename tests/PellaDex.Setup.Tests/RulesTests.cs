@@ -137,6 +137,13 @@ public sealed class RulesTests : IDisposable
     }
 
     [Fact]
+    public void Docker_installer_must_be_signed_by_docker_itself()
+    {
+        Assert.Null(DockerDesktopInstaller.CheckSignature(new SignatureResult(true, "CN=Docker Inc, O=Docker Inc, L=Palo Alto, S=California, C=US", null)));
+        Assert.NotNull(DockerDesktopInstaller.CheckSignature(new SignatureResult(true, "CN=Docker Incubator GmbH, O=Docker Incubator GmbH, C=DE", null)));
+    }
+
+    [Fact]
     public void Prerequisites_block_old_windows_and_ask_for_virtualization()
     {
         _host.Sys.OsBuild = 17763;

@@ -21,23 +21,32 @@ public static class DataDirectoryGuard
         new(WellKnownSidType.WorldSid, null),
     };
 
-    /// <summary>Throws when <paramref name="dir"/> exists and users other than administrators may write into it.
-    /// Only rules set on the folder itself count: every folder under %ProgramData% inherits a Users rule that
-    /// lets users create files and folders, so the inherited rules of a stock folder would always refuse.</summary>
+    /// <summary>Throws when <paramref name="dir"/> exists and users other than administrators may write into it:
+    /// its owner is not Administrators, SYSTEM or the account running setup, or any rule, set on the folder or
+    /// inherited, lets another user account write. For Users, Authenticated Users and Everyone only rules set on
+    /// the folder itself count: every folder under %ProgramData% inherits a Users rule that lets users create
+    /// files and folders, so the inherited rules of a stock folder would always refuse.</summary>
     public static void ThrowIfUntrusted(string dir)
     {
         var folder = new DirectoryInfo(dir);
         if (!folder.Exists) return;
-        var rules = folder.GetAccessControl().GetAccessRules(true, false, typeof(SecurityIdentifier));
+        var security = folder.GetAccessControl();
+        var self = WindowsIdentity.GetCurrent().User;
+        bool Trusted(IdentityReference? id) => id is SecurityIdentifier sid && (sid == self
+            || sid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid) || sid.IsWellKnown(WellKnownSidType.LocalSystemSid));
+        var refusal = $"The folder {dir} can be changed by other users of this computer, so setup will not run as administrator with it. "
+            + "Remove the write access of Users and Everyone from that folder, or delete the folder, then run setup again.";
+        if (!Trusted(security.GetOwner(typeof(SecurityIdentifier)))) throw new SetupException(refusal);
+        var rules = security.GetAccessRules(true, true, typeof(SecurityIdentifier));
         foreach (FileSystemAccessRule rule in rules)
         {
             if (rule.AccessControlType == AccessControlType.Allow
                 && (rule.FileSystemRights & WriteRights) != 0
-                && OtherUsers.Contains(rule.IdentityReference))
+                && (OtherUsers.Contains(rule.IdentityReference)
+                    ? !rule.IsInherited
+                    : ((SecurityIdentifier)rule.IdentityReference).IsAccountSid() && !Trusted(rule.IdentityReference)))
             {
-                throw new SetupException(
-                    $"The folder {dir} can be changed by other users of this computer, so setup will not run as administrator with it. "
-                    + "Remove the write access of Users and Everyone from that folder, or delete the folder, then run setup again.");
+                throw new SetupException(refusal);
             }
         }
     }

@@ -96,7 +96,7 @@ public sealed class DockerDesktopInstaller
             return ("The downloaded Docker installer has no valid digital signature. " + r.Problem).Trim();
         }
         if (r.SignerSubject is null
-            || !Regex.IsMatch(r.SignerSubject, "CN=\"?" + Regex.Escape(InstallerSubject)))
+            || !Regex.IsMatch(r.SignerSubject, "(?:^|,\\s*)CN=(\"?)" + Regex.Escape(InstallerSubject) + "\\1(?:,|$)"))
         {
             return $"The downloaded installer is signed by '{r.SignerSubject}', not by {InstallerSubject}.";
         }
