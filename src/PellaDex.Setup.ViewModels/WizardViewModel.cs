@@ -264,8 +264,7 @@ public sealed class WizardViewModel : ObservableObject, IDisposable
         // sequence, so recompute it before moving.
         if (ReferenceEquals(Current, _type) || ReferenceEquals(Current, _existing))
             seq = Sequence().ToList();
-        int target = seq.IndexOf(Current) + 1;
-        var next = seq[target];
+        var next = seq[seq.IndexOf(Current) + 1];
         Current = next;
         await next.OnEnterAsync().ConfigureAwait(true);
     }

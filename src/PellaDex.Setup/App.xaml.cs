@@ -74,7 +74,7 @@ namespace PellaDex.Setup.App
             {
                 var silentRun = SilentRunner.Parse(args);
                 var exitCode = silentRun == null
-                    ? 2
+                    ? SilentRunner.InvalidArguments
                     : await SilentRunner.RunAsync(
                         _service, _telemetry, _log, silentRun, CancellationToken.None);
                 Shutdown(exitCode);

@@ -60,8 +60,7 @@ public sealed class DiagnosticsService
         string? wslList = "";
         await Section("WSL distributions", async () =>
         {
-            var output = await RunTool("wsl.exe", "-l", "-v");
-            return wslList = output;
+            return wslList = await RunTool("wsl.exe", "-l", "-v");
         });
         await Section("Active VPN-like adapters", () => Task.FromResult(string.Join(", ", _sys.ActiveVpnAdapters()).DefaultIfEmpty("none")));
         await Section("WinHTTP proxy", () => RunTool("netsh.exe", "winhttp", "show", "proxy"));

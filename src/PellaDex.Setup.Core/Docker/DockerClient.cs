@@ -97,7 +97,7 @@ public sealed class DockerClient
     }
 
     /// <summary>Every container name known to this Docker CLI. Running state does not matter:
-    /// uninstall has to find a stopped or Previous container too (see UninstallOperation). A failed
+    /// uninstall has to find a stopped or Previous container too (see SetupService.GetUninstallAvailabilityAsync). A failed
     /// <c>ps</c> throws instead of returning an empty list: the only caller needs to tell "no
     /// container" apart from "could not look", or it reports the environment as clean.</summary>
     public async Task<IReadOnlyList<string>> ContainerNamesAsync(CancellationToken ct)

@@ -31,7 +31,7 @@ public sealed class SetupResult
   public List<string> Warnings { get; init; } = new();
 }
 
-/// <summary>Thin projection of the configuration the engine shares between RunAsync and GetResult.</summary>
+/// <summary>Thin projection of the configuration the engine takes in InstallAsync and reads back for its SetupResult.</summary>
 public sealed class SetupConfig
 {
   /// <inheritdoc cref="PageOptions.Port"/>

@@ -46,7 +46,7 @@ public sealed class ContainerManager
         }
 
         var info = await _docker.InfoAsync(ct).ConfigureAwait(false);
-        if (!info.Item1)
+        if (!info.Ok)
         {
             return ExistingInstall.None;
         }

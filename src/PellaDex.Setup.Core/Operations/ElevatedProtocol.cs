@@ -34,11 +34,11 @@ public static class ElevatedProtocol
 			if (w is null) return null;
 			switch (w.Type)
 			{
-				case "progress" when System.Enum.TryParse<SetupStep>(w.Step, out var st)
-				                     && System.Enum.TryParse<StepState>(w.State, out var stt):
-					return new Message("progress", new SetupProgress(st, stt, w.Message ?? "", w.Fraction), null, null);
-				case "result" when System.Enum.TryParse<DockerInstallOutcome>(w.Outcome, out var o):
-					return new Message("result", null, o, null);
+				case "progress" when System.Enum.TryParse<SetupStep>(w.Step, out var step)
+				                     && System.Enum.TryParse<StepState>(w.State, out var state):
+					return new Message("progress", new SetupProgress(step, state, w.Message ?? "", w.Fraction), null, null);
+				case "result" when System.Enum.TryParse<DockerInstallOutcome>(w.Outcome, out var outcome):
+					return new Message("result", null, outcome, null);
 				case "uninstall-result":
 					return new Message("uninstall-result", null, null, null);
 				case "error":

@@ -76,14 +76,12 @@ public static class SilentRunner
                 return exitCode;
             }
 
-            var cfg = config!;
-
             var kind = options.Clean ? InstallKind.Clean : InstallKind.Fresh;
 
             var result = await workflow.InstallAsync(
                     new SetupRequest
                     {
-                        Config = cfg,
+                        Config = config!,
                         Kind = kind,
                         IsSilent = true,
                         SetupType = "silent",

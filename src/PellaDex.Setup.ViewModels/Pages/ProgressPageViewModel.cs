@@ -258,8 +258,7 @@ public sealed class ProgressPageViewModel : PageViewModel, System.IDisposable
     private async System.Threading.Tasks.Task SaveDiagnosticsAsync()
     {
         var output = _lastOutput + System.Environment.NewLine + ErrorMessage;
-        var path = await _workflow.CollectDiagnosticsAsync(output, System.Threading.CancellationToken.None).ConfigureAwait(true);
-        DiagnosticsPath = path;
+        DiagnosticsPath = await _workflow.CollectDiagnosticsAsync(output, System.Threading.CancellationToken.None).ConfigureAwait(true);
         _ui.OpenFolder(System.IO.Path.GetDirectoryName(DiagnosticsPath) ?? DiagnosticsPath);
     }
 

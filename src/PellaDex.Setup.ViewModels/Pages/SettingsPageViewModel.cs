@@ -33,7 +33,7 @@ public abstract class SettingsPageViewModel : PageViewModel
         // Only keep the errors of the fields this page actually edits.
         _errors = ConfigValidator.Validate(draft)
             .Concat(ExtraProblems())
-            .Where(p => System.MemoryExtensions.Contains((System.ReadOnlySpan<string>)Keys, p.Key))
+            .Where(p => Keys.Contains(p.Key))
             .GroupBy(p => p.Key)
             .ToDictionary(g => g.Key, g => g.First().Message);
 
