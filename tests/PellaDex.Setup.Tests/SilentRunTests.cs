@@ -10,12 +10,14 @@ public sealed class SilentRunTests : IDisposable
 
     public void Dispose() => _host.Dispose();
 
+    private string LogPath => Path.Combine(_host.Root, "install.log");
+
     private async Task<int> RunAsync(ISetupWorkflow workflow, string json, params string[] args)
     {
         var file = Path.Combine(_host.Root, "settings.json");
         await File.WriteAllTextAsync(file, json);
         var options = SilentRunner.Parse(new[] { "--silent", "/config=" + file }.Concat(args).ToList())!;
-        return await SilentRunner.RunAsync(workflow, _host.TelemetryClient, NullLog.Instance, options, default);
+        return await SilentRunner.RunAsync(workflow, _host.TelemetryClient, new FileLog(LogPath), options, default);
     }
 
     [Fact]
@@ -27,6 +29,10 @@ public sealed class SilentRunTests : IDisposable
 
         Assert.Equal("2.1", _host.Config.LoadOrDefault().ImageTag);
         Assert.Contains("pelladex/pelladex|2.1|", _host.DockerCli("images", "--format", "{{.Repository}}|{{.Tag}}|{{.ID}}"));
+        // The last progress line is written before the finish line.
+        var log = File.ReadAllLines(LogPath);
+        Assert.Contains("Setup finished.", log[^1]);
+        Assert.Contains("[Set up the SSH key] Skipped", log[^2]);
     }
 
     [Fact]

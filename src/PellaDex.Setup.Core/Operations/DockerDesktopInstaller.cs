@@ -123,7 +123,7 @@ public sealed class DockerDesktopInstaller
             string? badSignature = null;
             try
             {
-                var dp = new Progress<DownloadProgress>(p =>
+                var dp = new InlineProgress<DownloadProgress>(p =>
                 {
                     progress?.Report(new SetupProgress(
                         SetupStep.Docker, StepState.Running,

@@ -87,7 +87,7 @@ public static class SilentRunner
                         SetupType = "silent",
                         HasExternalConfig = options.ConfigFile is not null,
                     },
-                    new Progress<SetupProgress>(p => log.Info($"[{SetupProgress.Title(p.Step)}] {p.State}: {p.Message}")),
+                    new InlineProgress<SetupProgress>(p => log.Info($"[{SetupProgress.Title(p.Step)}] {p.State}: {p.Message}")),
                     confirmReplace: null,
                     isResume: options.Resume,
                     ct: ct)
